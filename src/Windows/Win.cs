@@ -329,7 +329,6 @@ namespace DalriBex.Retail
             Header.Dock = DockStyle.Top;
             Header.Height = 64;
             Header.BackColor = Theme.Card;
-            Controls.Add(Header);
 
             titleLabel.Text = Text;
             titleLabel.Font = Theme.FontOf(15F, FontStyle.Bold);
@@ -350,6 +349,7 @@ namespace DalriBex.Retail
                 CloseButton.SetBounds(Header.Width - 52, 12, 40, 40);
                 titleLabel.SetBounds(24, 0, Math.Max(40, Header.Width - 90), Header.Height);
             };
+            Controls.Add(Header);   // after its Resize handler, so docking lays out the title and close button
             MouseEventHandler drag = delegate(object s, MouseEventArgs e)
             {
                 if (e.Button == MouseButtons.Left) Native.DragWindow(this);
@@ -381,7 +381,7 @@ namespace DalriBex.Retail
         }
 
         // Right-aligned footer buttons; the first one added sits at the right edge.
-        public FlatButton AddAction(string text, Tone tone, Action click)
+        public FlatButton AddAction(string text, Tone tone, Action click = null)
         {
             Footer.Visible = true;
             FlatButton b = new FlatButton();

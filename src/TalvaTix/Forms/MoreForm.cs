@@ -48,6 +48,7 @@ namespace DalriBex.Retail
                 add(Lang.T("shiftover"), Lang.L("本班汇总与交班", "本更匯總與交更", "Shift summary & close"), "shift", delegate { ShiftForm.Open(form, main); });
                 add(Lang.T("pay_method_summary_menu"), Lang.L("今日各收款方式", "今日各收款方式", "Today by tender"), "report", delegate { ReportForm.Open(form, false); });
                 add(Lang.T("month_report_menu"), Lang.L("本月营业汇总", "本月營業匯總", "This month"), "month", delegate { ReportForm.Open(form, true); });
+                add(Lang.T("pos_ai_menu"), Lang.L("问问今天的生意", "問問今日的生意", "Ask about your sales"), "search", delegate { AiForm.Open(form); });
                 add(Lang.T("paid_out_menu"), Lang.L("从钱箱支出现金", "從錢箱支出現金", "Cash out of drawer"), "paidout", delegate { PaidOutForm.Open(form); });
                 add(Lang.T("win_upload"), "", "upload", delegate { main.FlushQueue(true); }).Sub =
                     AppState.Queue.Count == 0 ? Lang.L("没有待上传订单", "沒有待上傳訂單", "Nothing pending") : string.Format(Lang.L("{0} 单待上传", "{0} 單待上傳", "{0} pending"), AppState.Queue.Count);
