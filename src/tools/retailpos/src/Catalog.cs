@@ -63,7 +63,6 @@ namespace DalriBex.Retail
         public static void Sync(Action<string> progress)
         {
             List<Product> list = new List<Product>();
-            string lastFirstId = null;
             for (int page = 1; ; page++)
             {
                 if (progress != null) progress(string.Format(Lang.T("win_sync_page"), page));
@@ -75,11 +74,6 @@ namespace DalriBex.Retail
 
                 JArray rows = Rows(jo["data"]);
                 if (rows == null || rows.Count == 0) break;
-                // A server that ignores the page field would send page 1 forever.
-                string firstId = PosClient.Str(rows[0], "id");
-                if (page > 1 && firstId.Length > 0 && firstId == lastFirstId) break;
-                lastFirstId = firstId;
-
                 foreach (JToken t in rows)
                 {
                     Product p = FromRow(t as JObject);
@@ -229,9 +223,7 @@ namespace DalriBex.Retail
             if (p.OnlineType.Length == 0) p.OnlineType = "normal";
             p.SkuText = PosClient.Str(row, "goods_sku_text");
             p.ImageUrl = PosClient.Str(row, "image");
-            decimal stock;
-            if (decimal.TryParse(PosClient.Str(row, "stock"), NumberStyles.Number, CultureInfo.InvariantCulture, out stock))
-                p.Stock = (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, decimal.Truncate(stock)));
+            int.TryParse(PosClient.Str(row, "stock"), out p.Stock);
             string variant = PosClient.Str(row, "is_variant");
             p.Variant = variant == "1" || string.Equals(variant, "true", StringComparison.OrdinalIgnoreCase);
             p.Initials = Pinyin.Initials(p.Title);
