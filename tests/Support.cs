@@ -143,7 +143,8 @@ namespace DalriBex.Retail
                 seen.Add(top);
                 Action<PosDialog> act = next.Dequeue();
                 if (next.Count == 0) timer.Stop();
-                act(top);
+                // Acted on after this tick returns, so a dialog the action opens gets its own ticks.
+                top.BeginInvoke(act, top);
             };
             timer.Start();
         }
