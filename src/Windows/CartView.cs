@@ -67,8 +67,8 @@ namespace DalriBex.Retail
         }
 
         // The − and + buttons of a row, shown on the selected one.
-        private Rectangle Minus(Rectangle row) { return new Rectangle(row.Right - S(214), row.Y + (row.Height - S(30)) / 2, S(30), S(30)); }
-        private Rectangle Plus(Rectangle row) { return new Rectangle(row.Right - S(144), row.Y + (row.Height - S(30)) / 2, S(30), S(30)); }
+        private Rectangle Minus(Rectangle row) { return new Rectangle(row.Right - S(224), row.Y + (row.Height - S(30)) / 2, S(30), S(30)); }
+        private Rectangle Plus(Rectangle row) { return new Rectangle(row.Right - S(154), row.Y + (row.Height - S(30)) / 2, S(30), S(30)); }
 
         protected override void OnMouseWheel(MouseEventArgs e)
         {
@@ -140,7 +140,7 @@ namespace DalriBex.Retail
                         ? c.Weight + " kg × " + Money.Show(c.UnitPrice)
                         : c.Qty + " × " + Money.Show(c.UnitPrice);
                     if (c.Discount > 0 && c.Discount < 100) qty += "   ·   " + DiscountDialog.Caption(c.Discount);
-                    int right = sel ? S(224) : S(120);
+                    int right = sel ? S(234) : S(130);
                     int half = r.Height / 2;
                     Theme.Text(g, c.Title, title, review ? Theme.Muted : Theme.Ink,
                         new Rectangle(S(20), r.Y + 6, r.Width - right - S(20), half - 6),
@@ -148,7 +148,7 @@ namespace DalriBex.Retail
                     Theme.Text(g, qty, sub, c.Discount < 100 ? Theme.Danger : Theme.Muted,
                         new Rectangle(S(20), r.Y + half + 2, r.Width - right - S(20), half - 6), TextFormatFlags.EndEllipsis);
                     Theme.Text(g, Money.Show(c.LineTotal), money, review ? Theme.Muted : Theme.Ink,
-                        new Rectangle(r.Right - S(110), r.Y, S(94), r.Height),
+                        new Rectangle(r.Right - S(124), r.Y, S(104), r.Height),
                         TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
                     if (!sel) continue;
                     Rectangle minus = Minus(r), plus = Plus(r);
