@@ -26,6 +26,7 @@ namespace DalriBex.Retail
         public static void Backend()
         {
             if (server != null) server.Dispose();
+            Pump.Forget();
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -119,6 +120,13 @@ namespace DalriBex.Retail
     // Runs the message loop while a modal dialog or a worker thread does its part.
     internal static class Pump
     {
+        // Handlers a failed test left waiting must not answer the next test's dialogs.
+        public static void Forget()
+        {
+            foreach (Timer t in answering) t.Dispose();
+            answering.Clear();
+        }
+
         public static void Until(Func<bool> done, int ms = 10000)
         {
             DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
@@ -131,11 +139,14 @@ namespace DalriBex.Retail
         }
 
         // Answers the next dialogs the code opens, in order: each handler gets the dialog once it shows.
+        private static readonly List<Timer> answering = new List<Timer>();
+
         public static void Answer(params Action<PosDialog>[] handlers)
         {
             Queue<Action<PosDialog>> next = new Queue<Action<PosDialog>>(handlers);
             HashSet<Form> seen = new HashSet<Form>();
             Timer timer = new Timer { Interval = 60 };
+            answering.Add(timer);
             timer.Tick += delegate
             {
                 PosDialog top = Application.OpenForms.OfType<PosDialog>().LastOrDefault(f => f.Visible && !seen.Contains(f));
