@@ -43,7 +43,7 @@ namespace DalriBex.Retail
                         }
                 }
                 catch (Exception ex) { AppState.Log("paidout " + ex.Message); }
-                if (chips.Count > 0) chips[0].PerformClick();
+                if (chips.Count > 0) form.Shown += delegate { chips[0].PerformClick(); };
                 else cats.Controls.Add(At(Ui.Label(Lang.L("后台还没有支出类别", "後台還沒有支出類別", "No categories set up in admin"), 10.5f, FontStyle.Regular, Theme.Muted), 0, 0, 480, 40));
 
                 form.Body.Controls.Add(At(Ui.Section(Lang.T("win_amount")), 24, 150, 510, 28));

@@ -80,7 +80,7 @@ namespace DalriBex.Retail
                 body.Controls.Add(Place(hint, 24, 456, 610, 28));
 
                 System.Collections.Generic.List<FlatButton> chips = new System.Collections.Generic.List<FlatButton>();
-                ThreadPool.QueueUserWorkItem(delegate
+                form.Shown += delegate { ThreadPool.QueueUserWorkItem(delegate
                 {
                     JArray rows = null;
                     try
@@ -117,8 +117,8 @@ namespace DalriBex.Retail
                                 chip.Click += delegate
                                 {
                                     packageId = pkgId;
-                                    amount.Text = Money.Text(Money.Parse(payAmount));
                                     foreach (FlatButton other in chips) other.Selected = ReferenceEquals(other, chip);
+                                    amount.Text = Money.Text(Money.Parse(payAmount));
                                 };
                                 chips.Add(chip);
                                 packages.Controls.Add(chip);
@@ -126,7 +126,7 @@ namespace DalriBex.Retail
                         }));
                     }
                     catch { /* form closed */ }
-                });
+                }); };
 
                 // Editing the amount by hand abandons the package selection.
                 amount.Box.TextChanged += delegate { if (packageId != 0 && !chips.Exists(c => c.Selected)) packageId = 0; };

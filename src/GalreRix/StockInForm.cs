@@ -116,7 +116,7 @@ namespace DalriBex.Retail
                 list.SelectionChanged += delegate
                 {
                     var r = list.Selected;
-                    if (r != null) take((Product)r.Tag);
+                    take(r == null ? null : (Product)r.Tag);
                 };
                 // Enter takes it and moves on — scanner then quantity
                 // then scanner again, one hand, nobody reading the screen.

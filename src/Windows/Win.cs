@@ -415,7 +415,7 @@ namespace DalriBex.Retail
         public static Label Label(string text, float size, FontStyle style, Color color)
         {
             return new Label { Text = text ?? "", Font = Theme.FontOf(size, style),
-                ForeColor = color, BackColor = Color.Transparent, AutoEllipsis = true,
+                ForeColor = color, BackColor = Color.Transparent, AutoEllipsis = true, UseMnemonic = false,
                 TextAlign = ContentAlignment.MiddleLeft };
         }
 

@@ -104,7 +104,7 @@ namespace DalriBex.Retail
                     // The preview carries the real aspect ratio, so the size the cashier picks below is what they see.
                     int ph = Math.Max(72, Math.Min(220, (int)((float)pw * cfg.HeightMm / Math.Max(1, cfg.WidthMm))));
                     preview.SetBounds(20, 16, pw, ph);
-                    int y = 208;
+                    int y = Math.Max(208, 16 + ph + 12);
                     foreach (Control row in rows) { row.SetBounds(20, y, sideWidth - 40, 44); y += 46; }
                     sizeSeg.SetBounds(20, y + 6, sideWidth - 40, 38);
                     copiesLab.SetBounds(20, y + 54, sideWidth - 40, 28);
