@@ -731,10 +731,8 @@ namespace DalriBex.StandIn
             DateTime from, to;
             Range(c, out from, out to);
             string machine = c.F("machine_number", "machineNumber"), type = c.F("summary_type").ToLowerInvariant();
-            // With a machine and no summary_type (day/month) this is the machine's open shift.
-            bool shift = machine.Length > 0 && type != "day" && type != "month";
             int me = Int(c.User, "user_id");
-            Func<string, string, int, long, bool> counted = (s, m, u, q) => s == shopId && SameMachine(m, machine) && (!shift || !Closed(s, m, u, q));
+            Func<string, string, int, long, bool> counted = (s, m, u, q) => s == shopId && SameMachine(m, machine);
 
             decimal turnover = 0, discount = 0, cash = 0, refunded = 0, cashRefund = 0, paidOut = 0, tax = 0, taxable = 0;
             int count = 0;
@@ -769,10 +767,10 @@ namespace DalriBex.StandIn
 
             DateTime start = logins.ContainsKey(me) ? logins[me] : from;
             Handover last = handovers.Where(h => h.Shop == shopId && SameMachine(machine, h.Machine) && (h.Mode != "separate" || h.UserId == me)).LastOrDefault();
-            if (shift && last != null) start = last.Time;
+            if (last != null) start = last.Time;
 
             JObject data = new JObject();
-            data["summary_type"] = shift ? "shift" : (type.Length > 0 ? type : "day");
+            data["summary_type"] = type.Length > 0 ? type : "day";
             data["starttime"] = from.ToString("yyyy-MM-dd", Inv);
             data["turnover"] = Money(turnover);
             data["order_count"] = count;
