@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Windows.Forms;
@@ -1469,7 +1470,9 @@ namespace DalriBex.Retail
         {
             AppState.LogoutRequested = true;
             AppState.User = null;
-            Close();
+            // The menu and its dialogs close first; the register closes from its own loop once they have.
+            foreach (Form open in new List<Form>(Application.OpenForms.Cast<Form>())) if (open != this) open.Close();
+            BeginInvoke(new Action(delegate { Close(); Application.ExitThread(); }));
         }
     }
 }
