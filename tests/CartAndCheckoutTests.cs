@@ -33,10 +33,6 @@ namespace DalriBex.Retail
             Till.Call(main, "SubmitBarcode");
         }
 
-        private static InputBox[] Inputs(Control dialog)
-        {
-            return Till.All(dialog).OfType<InputBox>().ToArray();
-        }
 
         private static void Pay(PosDialog checkout, string amount)
         {
@@ -93,7 +89,7 @@ namespace DalriBex.Retail
             ClickRow(main, 1, "Plus");
             Assert.Equal(9.00m, totals.Due);
             Assert.Equal(3, totals.Pieces);
-            Pump.Answer(edit => { Inputs(edit)[0].Text = "3"; Inputs(edit)[1].Text = "1.50"; edit.AcceptButton.PerformClick(); });
+            Pump.Answer(edit => { Till.Inputs(edit)[0].Text = "3"; Till.Inputs(edit)[1].Text = "1.50"; edit.AcceptButton.PerformClick(); });
             ClickRow(main, 0); ClickRow(main, 0);
             Assert.Equal(4.50m, AppState.Cart[0].LineTotal);
             Assert.Equal(11.50m, totals.Due);
@@ -122,12 +118,12 @@ namespace DalriBex.Retail
             Scan(main, "100004");
             ClickRow(main, 0);
             string refused = null;
-            Pump.Answer(d => { Inputs(d)[0].Text = "101"; d.AcceptButton.PerformClick(); refused = Pump.Says(d); Till.Button(d, "8折").PerformClick(); });
+            Pump.Answer(d => { Till.Inputs(d)[0].Text = "101"; d.AcceptButton.PerformClick(); refused = Pump.Says(d); Till.Button(d, "8折").PerformClick(); });
             Press(main, Keys.F4);
             Assert.Contains(Lang.T("win_discount_range"), refused);
             Assert.Equal(9.60m, AppState.Cart[0].LineTotal);
             Assert.Equal(11.60m, totals.Due);
-            Pump.Answer(d => { Inputs(d)[0].Text = "90"; d.AcceptButton.PerformClick(); });
+            Pump.Answer(d => { Till.Inputs(d)[0].Text = "90"; d.AcceptButton.PerformClick(); });
             Press(main, Keys.F6);
             Assert.Equal(12.60m, totals.Due);
             Pump.Answer(menu =>
@@ -152,9 +148,9 @@ namespace DalriBex.Retail
             string refused = null;
             Pump.Answer(d =>
             {
-                Inputs(d)[0].Text = "散装糖";
-                Inputs(d)[1].Text = "0"; d.AcceptButton.PerformClick(); refused = Pump.Says(d);
-                Inputs(d)[1].Text = "8.5"; d.AcceptButton.PerformClick();
+                Till.Inputs(d)[0].Text = "散装糖";
+                Till.Inputs(d)[1].Text = "0"; d.AcceptButton.PerformClick(); refused = Pump.Says(d);
+                Till.Inputs(d)[1].Text = "8.5"; d.AcceptButton.PerformClick();
             });
             Press(main, Keys.F10);
             Assert.Contains(Lang.T("win_amount_bad"), refused);
@@ -163,7 +159,7 @@ namespace DalriBex.Retail
             var code = PosClient.ShopFields();
             code["code"] = line.Sn;
             Assert.Equal("散装糖", (string)PosClient.PostForm("api/supermarket/goodsByCode", code)["data"][0]["title"]);
-            Pump.Answer(d => { Inputs(d).Single().Text = "3"; d.AcceptButton.PerformClick(); });
+            Pump.Answer(d => { Till.Inputs(d).Single().Text = "3"; d.AcceptButton.PerformClick(); });
             Till.Get<FlatButton>(main, "noCodeBtn").PerformClick();
             Assert.Equal(new[] { "散装糖", Lang.T("no_barcode") }, AppState.Cart.Select(l => l.Title));
             Assert.Equal(11.50m, Till.Get<TotalsView>(main, "totals").Due);
@@ -178,7 +174,7 @@ namespace DalriBex.Retail
             MainForm main = Till.Register();
             Scan(main, "100004"); Scan(main, "100004"); Scan(main, "100005");
             AppState.Member = Members.Lookup("880001");
-            Pump.Answer(d => { Inputs(d).Single().Text = "3号桌"; d.AcceptButton.PerformClick(); });
+            Pump.Answer(d => { Till.Inputs(d).Single().Text = "3号桌"; d.AcceptButton.PerformClick(); });
             Press(main, Keys.F2);
             Assert.Empty(AppState.Cart);
             Assert.Null(AppState.Member);
@@ -220,7 +216,7 @@ namespace DalriBex.Retail
                 RowList rows = Till.All(f).OfType<RowList>().Single();
                 foreach (string key in new[] { "1390000000", "张三", "nobody", "880002" })
                 {
-                    Inputs(f).Single().Text = key;
+                    Till.Inputs(f).Single().Text = key;
                     Till.Button(f, Lang.T("win_find_member")).PerformClick();
                     listed.Add(rows.Items.Count);
                     if (key == "nobody") nothing = Pump.Says(f);
@@ -254,7 +250,7 @@ namespace DalriBex.Retail
                 Pay(checkout, "10");
                 rest = Till.Get<Label>(checkout, "dueBig").Text;
                 Till.Button(checkout, Lang.T("wechat_pay")).PerformClick();
-            }, code => { Inputs(code).Single().Text = "134567890123456789"; code.AcceptButton.PerformClick(); }));
+            }, code => { Till.Inputs(code).Single().Text = "134567890123456789"; code.AcceptButton.PerformClick(); }));
             Assert.Equal(Money.Show(4m), rest);
             JObject order = (JObject)Orders().Single();
             Assert.Equal("cash,wechat", (string)order["pay_type"]);

@@ -50,7 +50,7 @@ namespace DalriBex.Retail
         private static void Ok(PosDialog d) { d.AcceptButton.PerformClick(); }
         // Keeps what a message says, then confirms it.
         private static Action<PosDialog> Note(List<string> said) { return d => { said.Add(Pump.Says(d)); Ok(d); }; }
-        private static Action<PosDialog> Keyed(string text) { return d => { Inputs(d)[0].Text = text; Ok(d); }; }
+        private static Action<PosDialog> Keyed(string text) { return d => { Till.Inputs(d)[0].Text = text; Ok(d); }; }
 
         // Opens the function menu, presses the tile and answers what it opens; returns the menu's title afterwards.
         private string Tile(MainForm main, string title, params Action<PosDialog>[] then)
@@ -97,7 +97,6 @@ namespace DalriBex.Retail
         private static string Today(string key) { return PosClient.Str(Post("api/Supermarket/shiftDaySummary", "summary_type", "day")["data"], key); }
         private static string Stock(string code) { return PosClient.Str(Post("api/supermarket/goodsByCode", "code", code)["data"].FirstOrDefault(), "stock"); }
 
-        private static List<InputBox> Inputs(Control root) { return Till.All(root).OfType<InputBox>().ToList(); }
         private static T First<T>(Control root) { return Till.All(root).OfType<T>().First(); }
         private static void Enter(InputBox box) { Till.Call(box.Box, "OnKeyDown", new KeyEventArgs(Keys.Return)); }
 
@@ -270,8 +269,8 @@ namespace DalriBex.Retail
             Answer(p =>
             {
                 Till.Button(p, "水电").PerformClick();
-                Inputs(p)[0].Text = "1.50";
-                Inputs(p)[1].Text = "电费";
+                Till.Inputs(p)[0].Text = "1.50";
+                Till.Inputs(p)[1].Text = "电费";
                 Till.Button(p, "确定").PerformClick();
             }, Note(said));
             PaidOutForm.Open(null);
@@ -290,7 +289,7 @@ namespace DalriBex.Retail
             PaidOutForm.Open(null);
             string url = AppState.Device.BaseUrl;
             AppState.Device.BaseUrl = "http://127.0.0.1:1/";
-            Answer(p => { Inputs(p)[0].Text = "5"; AppState.Device.BaseUrl = url; Till.Button(p, "确定").PerformClick(); said.Add(Pump.Says(p)); p.Close(); });
+            Answer(p => { Till.Inputs(p)[0].Text = "5"; AppState.Device.BaseUrl = url; Till.Button(p, "确定").PerformClick(); said.Add(Pump.Says(p)); p.Close(); });
             PaidOutForm.Open(null);
             Assert.Contains("金额要大于 0", said[0]);
             Assert.Contains("先选类别", said[1]);
@@ -305,7 +304,7 @@ namespace DalriBex.Retail
             var said = new List<string>();
             Answer(r =>
             {
-                Inputs(r)[0].Text = "13900000001";
+                Till.Inputs(r)[0].Text = "13900000001";
                 Till.Button(r, "查询").PerformClick();
                 said.Add(Pump.Says(r));
                 Pump.Until(() => Till.All(r).OfType<FlatButton>().Any(b => b.Text.StartsWith("充100送10")));
@@ -326,10 +325,10 @@ namespace DalriBex.Retail
             string noMember = "", cancelled = "";
             Answer(r =>
             {
-                Inputs(r)[1].Text = "50";
+                Till.Inputs(r)[1].Text = "50";
                 Till.Button(r, "确认充值").PerformClick();
                 noMember = Pump.Says(r);
-                Inputs(r)[0].Text = "880002";
+                Till.Inputs(r)[0].Text = "880002";
                 Till.Button(r, "查询").PerformClick();
                 First<Segmented>(r).SelectedIndex = 1;
                 Answer(scan => scan.Close());
@@ -353,7 +352,7 @@ namespace DalriBex.Retail
             var shown = new List<string>();
             Func<string, string, string, Action<PosDialog>> edit = (code, title, price) => p =>
             {
-                List<InputBox> box = Inputs(p);
+                List<InputBox> box = Till.Inputs(p);
                 box[0].Text = code;
                 Enter(box[0]);
                 shown.Add(box[1].Text + " " + box[2].Text + " " + Pump.Says(p));
@@ -384,7 +383,7 @@ namespace DalriBex.Retail
             {
                 foreach (string[] typed in new[] { new[] { "", "无码", "3" }, new[] { "777003", "", "3" } })
                 {
-                    for (int i = 0; i < 3; i++) Inputs(p)[i].Text = typed[i];
+                    for (int i = 0; i < 3; i++) Till.Inputs(p)[i].Text = typed[i];
                     Till.Button(p, "保存").PerformClick();
                     said.Add(Pump.Says(p));
                 }
@@ -405,9 +404,9 @@ namespace DalriBex.Retail
             string shown = "";
             Answer(s =>
             {
-                Inputs(s)[0].Text = "100004";
-                Enter(Inputs(s)[0]);
-                Inputs(s)[1].Text = "5";
+                Till.Inputs(s)[0].Text = "100004";
+                Enter(Till.Inputs(s)[0]);
+                Till.Inputs(s)[1].Text = "5";
                 Till.Button(s, "确认入库").PerformClick();
                 shown = First<RowList>(s).Items.First(i => i.Title == "矿泉水").Right;
                 s.Close();
@@ -426,9 +425,9 @@ namespace DalriBex.Retail
             Assert.True(PosClient.Ok(Post("api/supermarket/saveCatalogProduct", "sn", "777002", "title", "新货", "price", "3")));
             Answer(s =>
             {
-                Inputs(s)[0].Text = "100005";
-                Inputs(s)[0].Text = "777002";
-                Inputs(s)[1].Text = "4";
+                Till.Inputs(s)[0].Text = "100005";
+                Till.Inputs(s)[0].Text = "777002";
+                Till.Inputs(s)[1].Text = "4";
                 Till.Button(s, "确认入库").PerformClick();
                 s.Close();
             }, Ok);
@@ -504,7 +503,7 @@ namespace DalriBex.Retail
                 string[] values = { "LPT1:", "LPT2:", "COM3", "4800", "ENQ", "COM4" };
                 for (int i = 0; i < values.Length; i++) pick[i].Text = values[i];
                 Till.Button(s, "试打").PerformClick();
-                Inputs(s)[0].Text = "007";
+                Till.Inputs(s)[0].Text = "007";
                 First<Segmented>(s).SelectedIndex = 2;
                 List<ToggleRow> rows = Till.All(s).OfType<ToggleRow>().ToList();
                 rows[0].Checked = false;
@@ -530,7 +529,7 @@ namespace DalriBex.Retail
                 PictureBox paper = First<PictureBox>(r);
                 Pump.Until(() => paper.Image != null);
                 Action<Action> redrawn = change => { Image before = paper.Image; ink.Add(Ink(before)); change(); Pump.Until(() => paper.Image != before); };
-                redrawn(() => Inputs(r)[1].Text = "欢迎光临");
+                redrawn(() => Till.Inputs(r)[1].Text = "欢迎光临");
                 redrawn(() => Till.All(r).OfType<ToggleRow>().First(t => t.Text == "订单条码").Checked = false);
                 ink.Add(Ink(paper.Image));
                 Till.Button(r, "保存").PerformClick();
@@ -632,7 +631,7 @@ namespace DalriBex.Retail
             string log = "";
             Tile(main, "AI 店铺助手", a =>
             {
-                Inputs(a)[0].Text = "今天卖了多少";
+                Till.Inputs(a)[0].Text = "今天卖了多少";
                 Till.Button(a, "确定").PerformClick();
                 log = Till.All(a).OfType<TextBox>().First(t => t.Multiline).Text;
                 a.Close();

@@ -111,6 +111,12 @@ namespace DalriBex.Retail
             }
         }
 
+        // The text fields of a dialog, in the order they were added.
+        public static List<InputBox> Inputs(Control root)
+        {
+            return All(root).OfType<InputBox>().ToList();
+        }
+
         public static FlatButton Button(Control root, string text)
         {
             return All(root).OfType<FlatButton>().First(b => b.Text.StartsWith(text, StringComparison.Ordinal));
