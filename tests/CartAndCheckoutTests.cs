@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -245,8 +246,10 @@ namespace DalriBex.Retail
             Scan(main, "100004");
             string rest = null;
             AppState.Receipt.AutoPrint = true;
+            List<Control> quick = null;
             PrintsPdf(() => Checkout(main, checkout =>
             {
+                quick = Till.Get<Panel>(checkout, "quickPanel").Controls.Cast<Control>().ToList();
                 Pay(checkout, "10");
                 rest = Till.Get<Label>(checkout, "dueBig").Text;
                 Till.Button(checkout, Lang.T("wechat_pay")).PerformClick();
@@ -258,9 +261,55 @@ namespace DalriBex.Retail
             Assert.Equal((string)order["order_sn"], AppState.LastReceipt.OrderSn);
             Assert.Empty(AppState.Cart);
             Assert.Equal(14.00m, totals.Due);
+            Assert.All(quick, b => Assert.True(b.IsDisposed));
             Scan(main, "100004");
             Assert.Equal(2.00m, totals.Due);
+            // A wallet leg, then a larger note for the rest: the change is the cash over the rest.
+            AppState.Member = Members.Lookup("13900000001");
+            Checkout(main, checkout =>
+            {
+                Till.Button(checkout, Lang.T("member_card_pay")).PerformClick();
+                Pay(checkout, "1.50");
+                Pay(checkout, "5");
+            }, done => done.Close());
+            Assert.Equal("6.50 4.50", AppState.LastReceipt.Tender + " " + AppState.LastReceipt.Change);
             main.Close();
+        }
+
+        // Job 12 rule: a shop gateway that was paid is not charged again when the order post then fails; the retry posts it.
+        [Fact]
+        public void CheckoutGatewayIsNotChargedTwice()
+        {
+            Till.Open();
+            MainForm main = Till.Register();
+            object server = typeof(Till).GetField("server", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var routes = Till.Get<System.Collections.IDictionary>(server, "routes");
+            Delegate query = (Delegate)routes["api/shop/pay/query"];
+            string live = AppState.Device.BaseUrl;
+            // The backend goes out of reach just after it answers that the payment is paid.
+            routes["api/shop/pay/query"] = GetType().GetMethod("Then", BindingFlags.NonPublic | BindingFlags.Static)
+                .MakeGenericMethod(query.Method.GetParameters()[0].ParameterType)
+                .Invoke(null, new object[] { query, (Action)(() => AppState.Device.BaseUrl = "http://127.0.0.1:1/") });
+            Scan(main, "100004");
+            string hint = null;
+            Checkout(main, checkout =>
+            {
+                Pump.Until(() => Till.All(checkout).OfType<FlatButton>().Any(b => b.Text == "银行卡"));
+                Till.Button(checkout, "银行卡").PerformClick();
+                Pay(checkout, "2");
+                hint = Hint(checkout);
+                AppState.Device.BaseUrl = live;
+                Till.Get<FlatButton>(checkout, "confirmBtn").PerformClick();
+            });
+            Assert.Equal(Lang.T("win_offline"), hint);
+            Assert.Single(Till.Get<System.Collections.IDictionary>(server, "payments"));
+            Assert.Equal("card", (string)Orders().Single()["pay_type"]);
+            main.Close();
+        }
+
+        private static Func<T, JObject> Then<T>(Func<T, JObject> handler, Action after)
+        {
+            return call => { JObject answer = handler(call); after(); return answer; };
         }
 
         // Job 12: a scan pay cancelled falls back to cash; a WeChat code arriving as a scanner burst is taken as WeChat.
@@ -327,6 +376,8 @@ namespace DalriBex.Retail
             Checkout(main, checkout =>
             {
                 Pump.Until(() => Till.All(checkout).OfType<FlatButton>().Any(b => b.Text == "挂账"));
+                Till.Call(checkout, "ApplyShopPays", JObject.Parse("{code:1,data:[{pay_type:'card_hk',name:'八达通'}]}"), null);
+                Assert.Contains(Till.All(checkout).OfType<FlatButton>(), b => b.Text == "八达通");
                 Label big = Till.Get<Label>(checkout, "dueBig");
                 due.Add(big.Text);
                 Till.Button(checkout, Lang.T("win_coupon")).PerformClick();
@@ -384,6 +435,12 @@ namespace DalriBex.Retail
             Assert.False(queueChip.Visible);
             Assert.Equal(AppState.LastReceipt.OrderSn, (string)Orders().Single()["order_sn"]);
             main.Close();
+            // A queue file that cannot be read is kept aside, not overwritten by the next save.
+            string queue = Path.Combine(AppState.Dir, "queue.json");
+            File.WriteAllText(queue, "[{\"OrderSn\":\"W1\"");
+            AppState.Load();
+            AppState.SaveQueue();
+            Assert.Equal("[{\"OrderSn\":\"W1\"", File.ReadAllText(queue + ".bad"));
         }
 
         private static void NewCart(params CartLine[] lines)
@@ -414,6 +471,11 @@ namespace DalriBex.Retail
             Assert.Equal(6.00m, CartMath.GstOf(106m));
             AppState.Shop = new ShopInfo { TaxMode = "exclusive", TaxRate = "0.06" };
             Assert.Equal(6.00m, CartMath.GstOf(100m));
+            // Amounts typed with a decimal comma where the culture writes one; a point and thousands commas everywhere.
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { Assert.Equal(new[] { 1.50m, 12.80m, 1234.50m }, new[] { "1,50", "12.80", "1,234.50" }.Select(Money.Parse)); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         // CartMath.WeightGramsForApi: a weight line's kilograms go to the backend as whole grams; whole grams stay.
@@ -483,16 +545,7 @@ namespace DalriBex.Retail
                 + "213311 213131 311123 311321 331121 312113 312311 332111 314111 221411 431111 111224 111422 121124 121421 141122 141221 112214 "
                 + "112412 122114 122411 142112 142211 241211 221114 413111 241112 134111 111242 121142 121241 114212 124112 124211 411212 421112 "
                 + "421211 212141 214121 412121 111143 111341 131141 114113 114311 411113 411311 113141 114131 311141 411131 211412 211214 211232").Split(' ');
-            var runs = new List<int>();
-            using (Bitmap bmp = Code128.Draw(sn, 120, 2000, null))
-                for (int x = 0, y = 2; x < bmp.Width; x++)
-                {
-                    bool dark = bmp.GetPixel(x, y).R < 128;
-                    if (runs.Count == 0 && !dark) continue;
-                    if (runs.Count % 2 == (dark ? 0 : 1)) runs.Add(0);
-                    runs[runs.Count - 1]++;
-                }
-            if (runs.Count % 2 == 0) runs.RemoveAt(runs.Count - 1);   // the quiet zone after the stop
+            List<int> runs = Bars(Code128.Draw(sn, 120, 2000, null));
             int module = runs.Min();
             string widths = string.Concat(runs.Select(r => (r / module).ToString()));
             Assert.EndsWith("2331112", widths);
@@ -510,6 +563,31 @@ namespace DalriBex.Retail
                 else text += setC ? s.ToString("00") : ((char)(s + 32)).ToString();
             }
             Assert.Equal(sn, text);
+        }
+
+        // Code39, for codes Code128 cannot draw: narrow and wide bars and spaces, framed by '*', read back.
+        [Fact]
+        public void Code39ReadsBack()
+        {
+            List<int> runs = Bars(Code39.Draw("a$/+%", 120, 2000));
+            string wide = string.Concat(runs.Select(r => r > runs.Min() * 3 / 2 ? "1" : "0"));
+            Assert.Equal(string.Join("0", "010010100", "100001001", "010101000", "010100010", "010001010", "000101010", "010010100"), wide);
+        }
+
+        // The widths of the bars and spaces across a drawn barcode, from its first bar to its last.
+        private static List<int> Bars(Bitmap bmp)
+        {
+            var runs = new List<int>();
+            using (bmp)
+                for (int x = 0, y = 2; x < bmp.Width; x++)
+                {
+                    bool dark = bmp.GetPixel(x, y).R < 128;
+                    if (runs.Count == 0 && !dark) continue;
+                    if (runs.Count % 2 == (dark ? 0 : 1)) runs.Add(0);
+                    runs[runs.Count - 1]++;
+                }
+            if (runs.Count % 2 == 0) runs.RemoveAt(runs.Count - 1);   // the quiet zone after the stop
+            return runs;
         }
     }
 }

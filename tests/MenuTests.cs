@@ -203,6 +203,13 @@ namespace DalriBex.Retail
             var doc = (ReceiptDocument)Till.Call(typeof(HistoryForm), "FromOrder", Order(sn));
             Assert.Equal(new[] { "苹果 0.5 6.40", "矿泉水 3 6.00" }, doc.Lines.Select(l => l.Title + " " + (l.OnlineType == "weight" ? l.Weight : "" + l.Qty) + " " + Money.Text(l.LineTotal)));
             Assert.Equal(sn + " 12.40 7.60", doc.OrderSn + " " + doc.Pay + " " + doc.Change);
+            // An order whose goods come under "goods", titled "goods_title", prints the same lines.
+            JObject alt = Order(sn);
+            foreach (JObject g in alt["order_item"]) { g["goods_title"] = g["title"]; g.Remove("title"); }
+            alt["goods"] = alt["order_item"];
+            alt.Remove("order_item");
+            var again = (ReceiptDocument)Till.Call(typeof(HistoryForm), "FromOrder", alt);
+            Assert.Equal(doc.Lines.Select(l => l.Title), again.Lines.Select(l => l.Title));
         }
 
         // Job 16: the shift's figures, then handover and back to the login window.
@@ -353,14 +360,17 @@ namespace DalriBex.Retail
             Func<string, string, string, Action<PosDialog>> edit = (code, title, price) => p =>
             {
                 List<InputBox> box = Till.Inputs(p);
-                box[0].Text = code;
-                Enter(box[0]);
+                foreach (string scan in code.Split('|'))
+                {
+                    box[0].Text = scan;
+                    Enter(box[0]);
+                }
                 shown.Add(box[1].Text + " " + box[2].Text + " " + Pump.Says(p));
                 if (title != null) box[1].Text = title;
                 box[2].Text = price;
                 Till.Button(p, "保存").PerformClick();
             };
-            Answer(edit("100004", null, "2.50"), Ok, edit("777001", "试吃装", "4"), Ok);
+            Answer(edit("100004", null, "2.50"), Ok, edit("100005|777001", "试吃装", "4"), Ok);
             ProductEditForm.Open(main);
             ProductEditForm.Open(main);
             Assert.Contains("矿泉水 2.00 ", shown[0]);
@@ -370,7 +380,7 @@ namespace DalriBex.Retail
             main.SyncCatalog(false);
             Pump.Until(() => Catalog.FindCode("777001") != null);
             Assert.Equal("2.50", Catalog.FindCode("100004").Price);
-            Assert.Equal("试吃装 4.00", Catalog.FindCode("777001").Title + " " + Catalog.FindCode("777001").Price);
+            Assert.Equal("试吃装 4.00 0", Catalog.FindCode("777001").Title + " " + Catalog.FindCode("777001").Price + " " + Stock("777001"));
         }
 
         // Job 20 refusal: a product without a code or without a name is not saved.

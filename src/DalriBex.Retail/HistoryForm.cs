@@ -220,12 +220,12 @@ namespace DalriBex.Retail
             doc.Change = Money.Parse(PosClient.Str(row, "cash_change"));
             doc.When = When(row);
             doc.Lines = new System.Collections.Generic.List<CartLine>();
-            JArray items = row["order_item"] as JArray;
+            JArray items = row["order_item"] as JArray ?? row["goods"] as JArray;
             if(items != null)
                 foreach(JToken g in items)
                 {
                     var line = new CartLine();
-                    line.Title = PosClient.Str(g, "title");
+                    line.Title = PosClient.Str(g, "title", "goods_title");
                     int q;
                     int.TryParse(PosClient.Str(g, "goods_num"), out q);
                     line.Qty = q <= 0 ? 1 : q;

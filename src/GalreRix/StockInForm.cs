@@ -169,7 +169,8 @@ namespace DalriBex.Retail
                     {
                         var resp = PosClient.PostForm("api/Supermarket/addStore", f);
                         if (!PosClient.Ok(resp)) { hint.Text = PosClient.Msg(resp); return; }
-                        if (current != null) current.Stock += n;
+                        Product received = current ?? Catalog.FindCode(scan);
+                        if (received != null) received.Stock += n;
                         Ui.Alert(form, Lang.T("win_stock_ok") + (current == null ? "" : "  ·  " + current.DisplayTitle + " +" + n));
                         // Straight back to scanning: next delivery box, next beep.
                         search.Text = "";
@@ -228,9 +229,11 @@ namespace DalriBex.Retail
 
                 Action lookup = delegate
                 {
+                    Product before = existing;
                     existing = Catalog.FindCode(code.Text.Trim());
                     if (existing == null)
                     {
+                        if (before != null) title.Text = price.Text = stock.Text = "";
                         state.Text = Lang.L("新商品", "新貨品", "New item");
                         state.ForeColor = Theme.Blue;
                         if (price.Text.Length == 0) price.Text = "0.00";
@@ -498,7 +501,7 @@ namespace DalriBex.Retail
                         return copy;
                     }
                 }
-                catch { return null; }
+                catch { try { System.IO.File.Delete(cached); } catch { } return null; }
             }
 
             bool start;

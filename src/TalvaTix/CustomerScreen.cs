@@ -101,9 +101,9 @@ namespace DalriBex.Retail
             if (form != null && !form.IsDisposed) return;
             form = new ScreenForm();
             // The SECOND display. On a single screen this falls back to the top-right corner.
-            var screens = Screen.AllScreens;
-            Rectangle target = screens.Length > 1
-                ? screens[1].Bounds
+            var screens = Array.FindAll(Screen.AllScreens, s => !s.Primary);
+            Rectangle target = screens.Length > 0
+                ? screens[0].Bounds
                 : new Rectangle(Screen.PrimaryScreen.WorkingArea.Right - 820, 40, 800, 500);
             form.Bounds = target;
         }

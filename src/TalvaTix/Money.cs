@@ -12,9 +12,11 @@ namespace DalriBex.Retail
         public static decimal Parse(string raw)
         {
             if (string.IsNullOrWhiteSpace(raw)) return 0m;
-            raw = raw.Trim().Replace(",", "");
+            raw = raw.Trim();
+            // Commas are thousands unless the culture writes a decimal comma and there is no point.
+            if (raw.IndexOf('.') >= 0 || CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator != ",") raw = raw.Replace(",", "");
             decimal value;
-            if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out value)) return value;
+            if (decimal.TryParse(raw, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value)) return value;
             if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.CurrentCulture, out value)) return value;
             return 0m;
         }

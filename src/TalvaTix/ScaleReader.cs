@@ -218,8 +218,8 @@ namespace DalriBex.Retail
             decimal v;
             if (!decimal.TryParse(m.Value.Replace(" ", "").Replace("+", ""), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out v)) return false;
-            if (v < -99m || v > 99999m) return false;
             if (Grams.IsMatch(line) && !Kilo.IsMatch(line)) v = v / 1000m;
+            if (v < -99m || v > 99999m) return false;
             weight = v.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
             Match tm = TareMark.Match(line);
             if (tm.Success) tare = tm.Groups[1].Value;

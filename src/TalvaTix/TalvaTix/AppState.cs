@@ -106,7 +106,13 @@ namespace DalriBex.Retail
             string path = Path.Combine(Dir, name);
             if (!File.Exists(path)) return null;
             try { return JsonConvert.DeserializeObject<T>(File.ReadAllText(path)); }
-            catch { return null; }
+            catch (Exception e)
+            {
+                // Kept aside, so the next save does not overwrite what could not be read.
+                Log("read " + name + " " + e.Message);
+                try { File.Copy(path, path + ".bad", true); } catch { }
+                return null;
+            }
         }
 
         public static void Write(string name, object value)

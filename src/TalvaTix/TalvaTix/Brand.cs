@@ -78,6 +78,7 @@ namespace DalriBex.Retail
                 if (s == null) return null;
                 MemoryStream ms = new MemoryStream();
                 s.CopyTo(ms);
+                s.Dispose();
                 ms.Position = 0;
                 return Image.FromStream(ms);
             }

@@ -182,7 +182,7 @@ namespace DalriBex.Retail
             decimal w = Money.Parse(line.Weight);
             if (w <= 0) return "";
             // Already whole grams (e.g. 300).
-            if (w >= 10m || (w >= 1m && w == decimal.Truncate(w)))
+            if (line.Weight.IndexOf('.') < 0 && (w >= 10m || (w >= 1m && w == decimal.Truncate(w))))
                 return ((int)decimal.Round(w, MidpointRounding.AwayFromZero))
                     .ToString(System.Globalization.CultureInfo.InvariantCulture);
             // Kilograms from scale (decimal kg → grams).

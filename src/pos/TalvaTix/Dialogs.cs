@@ -22,7 +22,8 @@ namespace DalriBex.Retail
         private string orderSn = "";
         private string joinedTypes = "";
         private decimal paid;                     // settled so far (legs)
-        private decimal cashTender;               // cash actually handed over
+        private decimal cashTender;               // handed over in all legs, cash as given
+        private string gatewayPaid = "";          // a gateway leg paid but not yet posted
         private bool amountFresh = true;
 
         private readonly CardPanel summary = new CardPanel();
@@ -353,7 +354,7 @@ namespace DalriBex.Retail
         private void RebuildQuick(decimal remain)
         {
             quickPanel.SuspendLayout();
-            foreach (Control c in quickPanel.Controls) c.Dispose();
+            for (int i = quickPanel.Controls.Count - 1; i >= 0; i--) quickPanel.Controls[i].Dispose();
             quickPanel.Controls.Clear();
             if (payKind == "cash" && remain > 0)
             {
@@ -607,7 +608,7 @@ namespace DalriBex.Retail
             try
             {
                 JToken data = obj["data"];
-                JArray methods = data["methods"] as JArray ?? data as JArray;
+                JArray methods = (data as JObject)?["methods"] as JArray ?? data as JArray;
                 JArray offs = data is JObject ? (data as JObject)["quick_discounts"] as JArray : null;
                 if (offs != null && offs.Count > 0)
                 {
@@ -739,8 +740,9 @@ namespace DalriBex.Retail
             string gatewaySn = "";
             if (payKind == "gateway")
             {
-                gatewaySn = Gateway(applied);
+                gatewaySn = gatewayPaid.Length > 0 ? gatewayPaid : Gateway(applied);
                 if (gatewaySn == null) return;
+                gatewayPaid = gatewaySn;
             }
 
             if (orderSn.Length == 0) orderSn = CartMath.NewOrderSn();
@@ -780,7 +782,8 @@ namespace DalriBex.Retail
             }
 
             paid += applied;
-            if (payType == "cash") cashTender += entered;
+            cashTender += payType == "cash" ? entered : applied;
+            gatewayPaid = "";
             if (joinedTypes.Length > 0) joinedTypes += ",";
             joinedTypes += payType;
             legsTitle.Visible = true;
@@ -805,7 +808,7 @@ namespace DalriBex.Retail
             }
             ReceiptDocument r = CartMath.ToReceipt(joinedTypes.Length == 0 ? payType : joinedTypes,
                 orderSn, cashTender > 0 ? cashTender : due, pendingReceipt);
-            if (cashTender > due) r.Change = cashTender - due;
+            if (cashTender > due) { r.Tender = cashTender; r.Change = cashTender - due; }
             AppState.LastReceipt = r;
             try
             {

@@ -50,8 +50,8 @@ namespace DalriBex.Retail
                 }
                 using (Font font = Theme.FontOf(fontPt, FontStyle.Bold))
                 using (SolidBrush dark = new SolidBrush(Color.Black))
+                using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Near })
                 {
-                    StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Near };
                     string human = string.IsNullOrEmpty(humanBelow) ? text : humanBelow;
                     g.DrawString(human, font, dark, new RectangleF(0, barH + 1, imgW, hriH), sf);
                 }

@@ -5,7 +5,8 @@ using System.Text;
 
 namespace DalriBex.Retail
 {
-    // Code 39 barcode with the text printed below.
+    // Code 39 barcode with the text printed below. Each pattern is nine elements, bar and space in turn,
+    // 1 for wide; the last one is the start/stop '*'.
     internal static class Code39
     {
         private static readonly string Alphabet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ-. $/+%";
@@ -15,8 +16,8 @@ namespace DalriBex.Retail
             "100011000", "001011000", "000001101", "100001100", "001001100", "000011100", "100000011",
             "001000011", "101000010", "000010011", "100010010", "001010010", "000000111", "100000110",
             "001000110", "000010110", "110000001", "011000001", "111000000", "010010001", "110010000",
-            "011010000", "010000101", "110000100", "011000100", "010010100", "110100000", "011100000",
-            "010101000"
+            "011010000", "010000101", "110000100", "011000100", "010101000", "010100010", "010001010",
+            "000101010", "010010100"
         };
 
         public static Bitmap Draw(string text, int blockHeight, int maxWidth)
@@ -34,7 +35,8 @@ namespace DalriBex.Retail
             }
             bits.Append(Patterns[Patterns.Length - 1]);
             string pattern = bits.ToString();
-            int modules = pattern.Length + 20;
+            int modules = 20;
+            foreach (char f in pattern) modules += f == '1' ? 3 : 1;   // a wide element is three narrow ones
             int scale = Math.Max(2, Math.Min(3, maxWidth / modules));
             int imgW = Math.Max(modules * scale, 20);
             int barH, hriH; float fontPt;
@@ -44,13 +46,13 @@ namespace DalriBex.Retail
                 g.Clear(Color.White);
                 g.SmoothingMode = SmoothingMode.None;
                 using (SolidBrush dark = new SolidBrush(Color.Black)) {
-                    int left = 10 * scale;
-                    for (int i = 0; i < pattern.Length; i++)
-                        if (pattern[i] == '1') g.FillRectangle(dark, left + i * scale, 0, scale, barH);
+                    // Bars at the even elements; the '0' between characters is a narrow space.
+                    for (int i = 0, x = 10 * scale; i < pattern.Length; x += (pattern[i] == '1' ? 3 : 1) * scale, i++)
+                        if (i % 2 == 0) g.FillRectangle(dark, x, 0, (pattern[i] == '1' ? 3 : 1) * scale, barH);
                 }
                 using (Font font = Theme.FontOf(fontPt, FontStyle.Bold))
-                using (SolidBrush dark = new SolidBrush(Color.Black)) {
-                    StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Near };
+                using (SolidBrush dark = new SolidBrush(Color.Black))
+                using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Near }) {
                     g.DrawString(clean, font, dark, new RectangleF(0, barH + 1, imgW, hriH), sf);
                 }
             }

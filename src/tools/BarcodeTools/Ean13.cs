@@ -59,8 +59,8 @@ namespace DalriBex.Retail
                         if (pattern[i] == '1') g.FillRectangle(dark, left + i * scale, 0, scale, barH);
                 }
                 using (Font font = Theme.FontOf(fontPt, FontStyle.Bold))
-                using (SolidBrush dark = new SolidBrush(Color.Black)) {
-                    StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Near };
+                using (SolidBrush dark = new SolidBrush(Color.Black))
+                using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Near }) {
                     string human = RetailBarcode.DigitsOnly(humanBelow);
                     if (human.Length == 0) human = digits;
                     g.DrawString(human, font, dark, new RectangleF(0, barH + 1, imgW, hriH), sf);

@@ -97,6 +97,8 @@ namespace DalriBex.Retail
                         }
                     }
                 }
+                leftCenter.Dispose();
+                wrap.Dispose();
             }
             return bmp;
         }
