@@ -47,8 +47,11 @@ namespace DalriBex.Retail
                 g.SmoothingMode = SmoothingMode.None;
                 using (SolidBrush dark = new SolidBrush(Color.Black)) {
                     // Bars at the even elements; the '0' between characters is a narrow space.
-                    for (int i = 0, x = 10 * scale; i < pattern.Length; x += (pattern[i] == '1' ? 3 : 1) * scale, i++)
-                        if (i % 2 == 0) g.FillRectangle(dark, x, 0, (pattern[i] == '1' ? 3 : 1) * scale, barH);
+                    for (int i = 0, x = 10 * scale; i < pattern.Length; i++) {
+                        int width = (pattern[i] == '1' ? 3 : 1) * scale;
+                        if (i % 2 == 0) g.FillRectangle(dark, x, 0, width, barH);
+                        x += width;
+                    }
                 }
                 using (Font font = Theme.FontOf(fontPt, FontStyle.Bold))
                 using (SolidBrush dark = new SolidBrush(Color.Black))
