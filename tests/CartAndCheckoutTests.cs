@@ -570,7 +570,8 @@ namespace DalriBex.Retail
         public void Code39ReadsBack()
         {
             List<int> runs = Bars(Code39.Draw("a$/+%", 120, 2000));
-            string wide = string.Concat(runs.Select(r => r > runs.Min() * 3 / 2 ? "1" : "0"));
+            int narrow = runs.Min();
+            string wide = string.Concat(runs.Select(r => r > narrow * 3 / 2 ? "1" : "0"));
             Assert.Equal(string.Join("0", "010010100", "100001001", "010101000", "010100010", "010001010", "000101010", "010010100"), wide);
         }
 
