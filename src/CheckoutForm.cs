@@ -629,18 +629,18 @@ namespace DalriBex.Retail
                 }
                 if (methods != null)
                 {
-                    foreach (JToken label in methods)
+                    foreach (JToken method in methods)
                     {
-                        string rawType = PosClient.Str(label, "pay_type", "method_code").ToLowerInvariant();
+                        string rawType = PosClient.Str(method, "pay_type", "method_code").ToLowerInvariant();
                         if (rawType.Length == 0 || rawType == "cash" || rawType == "wallet"
                             || rawType == "wechat" || rawType == "alipay") continue;
                         // never show a button the backend marks as not ready
-                        JToken rdy = label["ready"];
+                        JToken rdy = method["ready"];
                         if (rdy != null && rdy.Type == JTokenType.Boolean && !(bool)rdy) continue;
-                        string name = PosClient.Str(label, "name");
+                        string name = PosClient.Str(method, "name");
                         if (name.Length == 0) name = rawType;
-                        bool voucher = label["is_voucher"] != null && label["is_voucher"].Type == JTokenType.Boolean && (bool)label["is_voucher"];
-                        bool book = label["is_custom"] != null && label["is_custom"].Type == JTokenType.Boolean && (bool)label["is_custom"];
+                        bool voucher = method["is_voucher"] != null && method["is_voucher"].Type == JTokenType.Boolean && (bool)method["is_voucher"];
+                        bool book = method["is_custom"] != null && method["is_custom"].Type == JTokenType.Boolean && (bool)method["is_custom"];
                         string kind = voucher ? "voucher" : (book ? "book" : "gateway");
                         AddPay(name, rawType, kind, voucher ? "coupon" : (book ? "receipt" : "wallet"));
                     }
@@ -754,22 +754,22 @@ namespace DalriBex.Retail
                 JObject obj = PosClient.PostJson("api/Supermarket/addOrderzh", body, 40000);
                 if (!PosClient.Ok(obj))
                 {
-                    string sell = PosClient.Msg(obj);
+                    string message = PosClient.Msg(obj);
                     // サーバ側の在庫不足メッセージ ("商品xxx库存不足…") を拾って該当商品をカートから外す。
-                    if (sell.IndexOf("库存不足", StringComparison.Ordinal) >= 0
-                        || sell.IndexOf("insufficient", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (message.IndexOf("库存不足", StringComparison.Ordinal) >= 0
+                        || message.IndexOf("insufficient", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        int removed = CartMath.RemoveByStockError(sell);
+                        int removed = CartMath.RemoveByStockError(message);
                         var mfStock = Owner as MainForm;
                         if (mfStock != null) mfStock.RefreshCart();
                         if (removed > 0)
                         {
-                            sell = sell + "  (" + Lang.T("win_stock_removed") + " " + removed + ")";
+                            message = message + "  (" + Lang.T("win_stock_removed") + " " + removed + ")";
                             RefreshDue(); // 残り金額を組み直す (外した分はまだ払われていない)
                         }
                     }
                     authCode = "";
-                    hint.Text = sell;
+                    hint.Text = message;
                     return;
                 }
                 string serverSn = PosClient.OrderSn(obj);

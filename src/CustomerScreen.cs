@@ -276,17 +276,17 @@ namespace DalriBex.Retail
                 }
                 Image logo = Brand.WhiteLogo();
                 string shop = AppState.Shop == null ? "" : AppState.Shop.Name;
-                int cx = stage.Y + stage.Height / 2;
+                int midY = stage.Y + stage.Height / 2;
                 if (logo != null)
                 {
                     int lh = Math.Max(28, stage.Height / 12);
                     int lw = logo.Height > 0 ? logo.Width * lh / logo.Height : lh;
                     lw = Math.Min(lw, stage.Width - 80);
-                    g.DrawImage(logo, new Rectangle(stage.X + (stage.Width - lw) / 2, cx - lh - 12, lw, lh));
+                    g.DrawImage(logo, new Rectangle(stage.X + (stage.Width - lw) / 2, midY - lh - 12, lw, lh));
                 }
                 using (Font name = Theme.FontOf(16, FontStyle.Regular))
                     Theme.Text(g, shop, name, Color.FromArgb(220, 230, 255),
-                        new Rectangle(stage.X + 24, cx + 12, stage.Width - 48, 40),
+                        new Rectangle(stage.X + 24, midY + 12, stage.Width - 48, 40),
                         TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
         }

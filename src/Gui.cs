@@ -99,9 +99,9 @@ namespace DalriBex.Retail
                 string money = Money.Show(Subtotal); 
                 string offText = Off > 0 ? "-" + Money.Show(Off) : Money.Show(0); 
                 Color offColor = Off > 0 ? Theme.Danger : Theme.Subtle; 
-                string cart = Lang.T("win_off"); 
+                string offLabel = Lang.T("win_off"); 
                 Size sOff = TextRenderer.MeasureText(offText, f); 
-                Size sCart = TextRenderer.MeasureText(cart, f); 
+                Size sOffLabel = TextRenderer.MeasureText(offLabel, f); 
                 Size sMoney = TextRenderer.MeasureText(money, f); 
                 int gap = (int)(10 * AppState.UiScale); 
                 int x = Width - inset; 
@@ -109,10 +109,10 @@ namespace DalriBex.Retail
                     new Rectangle(x - sOff.Width, 8, sOff.Width, 24), 
                     TextFormatFlags.VerticalCenter); 
                 x -= sOff.Width + gap; 
-                Theme.Text(g, cart, f, Theme.Muted, 
-                    new Rectangle(x - sCart.Width, 8, sCart.Width, 24), 
+                Theme.Text(g, offLabel, f, Theme.Muted, 
+                    new Rectangle(x - sOffLabel.Width, 8, sOffLabel.Width, 24), 
                     TextFormatFlags.VerticalCenter); 
-                x -= sCart.Width + gap; 
+                x -= sOffLabel.Width + gap; 
                 Theme.Text(g, money, f, Theme.Ink2, 
                     new Rectangle(x - sMoney.Width, 8, sMoney.Width, 24), 
                     TextFormatFlags.VerticalCenter); 

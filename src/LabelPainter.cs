@@ -35,7 +35,7 @@ namespace DalriBex.Retail
             using (Graphics g = Graphics.FromImage(bmp)) {
                 g.Clear(Color.White);
                 g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-                StringFormat leftCenter = new StringFormat {
+                StringFormat noWrap = new StringFormat {
                     Alignment = StringAlignment.Center,
                     LineAlignment = StringAlignment.Near,
                     Trimming = StringTrimming.EllipsisCharacter,
@@ -53,7 +53,7 @@ namespace DalriBex.Retail
                     using (Font f = Theme.FontOf(11f * scale, FontStyle.Regular))
                     using (SolidBrush brush = new SolidBrush(Color.Black)) {
                         RectangleF rect = new RectangleF(margin, yCursor, inner, f.GetHeight(g) + 2);
-                        g.DrawString(shop ?? "", f, brush, rect, leftCenter);
+                        g.DrawString(shop ?? "", f, brush, rect, noWrap);
                         yCursor += rect.Height + 1;
                     }
                 }
@@ -72,7 +72,7 @@ namespace DalriBex.Retail
                         string text = p == null ? Money.Show(0) : Money.Show(Money.Parse(p.Price));
                         if (cfg.ShowUnit && p != null && !string.IsNullOrEmpty(p.Unit)) text += "/" + p.Unit;
                         RectangleF rect = new RectangleF(margin, yCursor, inner, price.GetHeight(g) + 2);
-                        g.DrawString(text, price, brush, rect, leftCenter);
+                        g.DrawString(text, price, brush, rect, noWrap);
                         yCursor += rect.Height + 2;
                     }
                 }
@@ -97,7 +97,7 @@ namespace DalriBex.Retail
                         }
                     }
                 }
-                leftCenter.Dispose();
+                noWrap.Dispose();
                 wrap.Dispose();
             }
             return bmp;

@@ -28,7 +28,7 @@ namespace DalriBex.Retail
                     g0.Clear(Color.White);
                     g0.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
                     g0.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
-                    var pen = new Pen2 { G = g0, Width = canvasW,
+                    var pen = new ReceiptPen { G = g0, Width = canvasW,
                         Margin = canvasW == 384 ? 12 : 20,
                         Y = 16, Base = (canvasW == 384 ? 21f : 24f) * fontScale, Cfg = cfg };
                     // the thermal layout painted at this width
@@ -41,7 +41,7 @@ namespace DalriBex.Retail
             }
         }
 
-        static void Body(Pen2 w, ReceiptDocument doc, ReceiptConfig cfg, float nameScale)
+        static void Body(ReceiptPen w, ReceiptDocument doc, ReceiptConfig cfg, float nameScale)
         {
             // ---- header ----
             if (cfg.ShowTopLogo && AppState.Shop != null
@@ -151,7 +151,7 @@ namespace DalriBex.Retail
         }
 
         /// <summary>Drawing cursor used while composing a receipt.</summary>
-        sealed class Pen2
+        sealed class ReceiptPen
         {
             public Graphics G;
             public int Width, Margin;
