@@ -22,8 +22,8 @@ namespace DalriBex.Retail
         public static Bitmap Draw(string digits, int blockHeight, int maxWidth, string humanBelow)
         {
             digits = RetailBarcode.DigitsOnly(digits);
-            if (digits.Length < QuietModules) return null;
-            string twelve = digits.Substring(0, QuietModules);
+            if (digits.Length < 12) return null;
+            string twelve = digits.Substring(0, 12);
             digits = twelve + CheckDigit(twelve).ToString();
             StringBuilder bits = new StringBuilder();
             bits.Append("101");
@@ -36,7 +36,7 @@ namespace DalriBex.Retail
                 bits.Append(parity[i - 1] == "G" ? G[n] : L[n]);
             }
             bits.Append("01010");
-            for (int i = 7; i <= QuietModules; i++) {
+            for (int i = 7; i <= 12; i++) {
                 int n = digits[i] - '0';
                 if (n < 0 || n > 9) return null;
                 bits.Append(R[n]);
@@ -72,7 +72,7 @@ namespace DalriBex.Retail
         private static int CheckDigit(string twelve)
         {
             int sum = 0;
-            for (int i = 0; i < QuietModules; i++) {
+            for (int i = 0; i < 12; i++) {
                 int n = twelve[i] - '0';
                 sum += (i % 2 == 0) ? n : n * 3;
             }
