@@ -82,8 +82,7 @@ namespace DalriBex.Retail
                 if (rows.Count < Strip) break;
             }
 
-            var cf = PosClient.ShopFields();
-            JObject cj = PosClient.PostForm("api/Supermarket/goodsCategory", cf);
+            JObject cj = PosClient.PostForm("api/Supermarket/goodsCategory", PosClient.ShopFields());
             if (!PosClient.Ok(cj)) throw new ApiException(PosClient.Msg(cj));
             List<KeyValuePair<string, string>> cats = new List<KeyValuePair<string, string>>();
             cats.Add(new KeyValuePair<string, string>("", Lang.T("all")));

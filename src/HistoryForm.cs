@@ -76,7 +76,7 @@ namespace DalriBex.Retail
                         }
                     }
                 };
-                list.SelectionChanged += new Action(show);
+                list.SelectionChanged += show;
 
                 Action search = () =>
                 {

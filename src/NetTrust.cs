@@ -184,8 +184,7 @@ namespace DalriBex.Retail
                     X509ChainElementEnumerator e = chain.ChainElements.GetEnumerator();
                     while (e.MoveNext())
                     {
-                        X509ChainElement item = e.Current;
-                        verifier.ChainPolicy.ExtraStore.Add(item.Certificate);
+                        verifier.ChainPolicy.ExtraStore.Add(e.Current.Certificate);
                     }
                 }
                 X509Certificate2 cert = new X509Certificate2(certificate);
