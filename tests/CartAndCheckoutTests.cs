@@ -78,7 +78,7 @@ namespace DalriBex.Retail
             foreach (string pdf in Directory.GetFiles(dir, "*.pdf").Except(before)) File.Delete(pdf);
         }
 
-        // Job 7: − / + on a line, double click to edit quantity and price, Del, F5 clear with confirm.
+        // − / + on a line, double click to edit quantity and price, Del, F5 clear with confirm.
         [Fact]
         public void EditCart()
         {
@@ -108,7 +108,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 8: F4 item and F6 order discount (preset or typed 1–100, else refused); the menu switch off hides them and resets lines.
+        // F4 item and F6 order discount (preset or typed 1–100, else refused); the menu switch off hides them and resets lines.
         [Fact]
         public void Discounts()
         {
@@ -140,7 +140,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 9: F10 temporary goods (name, price) and "No barcode" (price): created on the backend and added; a price of 0 refused.
+        // F10 temporary goods (name, price) and "No barcode" (price): created on the backend and added; a price of 0 refused.
         [Fact]
         public void TemporaryAndNoBarcodeGoods()
         {
@@ -167,7 +167,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 10: F2 parks the cart with its member and a note, kept across a restart; F3 deletes one and takes the other back whole.
+        // F2 parks the cart with its member and a note, kept across a restart; F3 deletes one and takes the other back whole.
         [Fact]
         public void HoldAndRecall()
         {
@@ -203,7 +203,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 11: F9 finds members by phone, name or card, lists them, the chosen one shows on the member button; clear removes it.
+        // F9 finds members by phone, name or card, lists them, the chosen one shows on the member button; clear removes it.
         [Fact]
         public void AttachMember()
         {
@@ -235,7 +235,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 12: F8 split sale, a cash leg then WeChat for the rest with its code asked; the receipt auto-printed, the totals kept until the next scan.
+        // F8 split sale, a cash leg then WeChat for the rest with its code asked; the receipt auto-printed, the totals kept until the next scan.
         [Fact]
         public void CheckoutSplitCashThenWechat()
         {
@@ -276,7 +276,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 12 rule: a shop gateway that was paid is not charged again when the order post then fails; the retry posts it.
+        // A shop gateway that was paid is not charged again when the order post then fails; the retry posts it.
         [Fact]
         public void CheckoutGatewayIsNotChargedTwice()
         {
@@ -312,7 +312,7 @@ namespace DalriBex.Retail
             return call => { JObject answer = handler(call); after(); return answer; };
         }
 
-        // Job 12: a scan pay cancelled falls back to cash; a WeChat code arriving as a scanner burst is taken as WeChat.
+        // A scan pay cancelled falls back to cash; a WeChat code arriving as a scanner burst is taken as WeChat.
         [Fact]
         public void CheckoutScanCancelAndBurst()
         {
@@ -395,7 +395,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 13: F7 prints the last sale's receipt to the receipt printer; with none yet it says so.
+        // F7 prints the last sale's receipt to the receipt printer; with none yet it says so.
         [Fact]
         public void PrintLastReceipt()
         {
@@ -411,7 +411,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 14: a cash sale with the backend unreachable is queued; the 20 s tick shows the network chip and uploads it once the backend answers.
+        // A cash sale with the backend unreachable is queued; the 20 s tick shows the network chip and uploads it once the backend answers.
         [Fact]
         public void OfflineQueue()
         {

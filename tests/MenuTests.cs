@@ -125,7 +125,7 @@ namespace DalriBex.Retail
             return n;
         }
 
-        // Job 15: orders by range with detail; a refund with the refund password marks the order refunded.
+        // Orders by range with detail; a refund with the refund password marks the order refunded.
         [Fact]
         public void HistoryListsRangesAndRefunds()
         {
@@ -156,7 +156,7 @@ namespace DalriBex.Retail
             Assert.Equal("4", PosClient.Str(Order(today), "order_status"));
         }
 
-        // Job 15 rule: each pay type refunds the full amount by its route (WeChat in fen); wallet money goes back to the balance.
+        // Each pay type refunds the full amount by its route (WeChat in fen); wallet money goes back to the balance.
         [Theory]
         [InlineData("wechat")]
         [InlineData("alipay")]
@@ -172,7 +172,7 @@ namespace DalriBex.Retail
             Assert.Equal("200.00", Members.Lookup("13900000001").Balance);
         }
 
-        // Job 15 refusals: a wrong refund password leaves the order paid; a refunded order is refused before any password.
+        // Refusals: a wrong refund password leaves the order paid; a refunded order is refused before any password.
         [Fact]
         public void RefundRefusesWrongPasswordAndRefundedOrder()
         {
@@ -190,7 +190,7 @@ namespace DalriBex.Retail
             Assert.Contains("已经退过款", said[1]);
         }
 
-        // Job 15 reprint: the receipt is rebuilt from the order, weighed grams back to kg, tender and change kept.
+        // Reprint: the receipt is rebuilt from the order, weighed grams back to kg, tender and change kept.
         [Fact]
         public void ReprintRebuildsTheReceiptFromTheOrder()
         {
@@ -212,7 +212,7 @@ namespace DalriBex.Retail
             Assert.Equal(doc.Lines.Select(l => l.Title), again.Lines.Select(l => l.Title));
         }
 
-        // Job 16: the shift's figures, then handover and back to the login window.
+        // The shift's figures, then handover and back to the login window.
         [Fact]
         public void ShiftShowsFiguresAndHandsOver()
         {
@@ -231,7 +231,7 @@ namespace DalriBex.Retail
             Assert.True(AppState.LogoutRequested && main.IsDisposed);
         }
 
-        // Job 16 rule: another cashier's sales on the machine make the backend ask; the choice is posted and the shift closes.
+        // Another cashier's sales on the machine make the backend ask; the choice is posted and the shift closes.
         [Fact]
         public void ShiftAsksToSeparateOrCombine()
         {
@@ -246,7 +246,7 @@ namespace DalriBex.Retail
             Assert.True(AppState.LogoutRequested);
         }
 
-        // Job 17: the day report by tender with refunds, cash, paid-outs and discounts; the month report with daily rows.
+        // The day report by tender with refunds, cash, paid-outs and discounts; the month report with daily rows.
         [Fact]
         public void DayAndMonthReports()
         {
@@ -266,7 +266,7 @@ namespace DalriBex.Retail
             Assert.Contains(DateTime.Today.ToString("yyyy-MM-dd") + "=¥11.00", month);
         }
 
-        // Job 18: a paid-out with category, amount and remark is posted and comes off the day's cash.
+        // A paid-out with category, amount and remark is posted and comes off the day's cash.
         [Fact]
         public void PaidOutIsPostedAndComesOffTheCash()
         {
@@ -286,7 +286,7 @@ namespace DalriBex.Retail
             Assert.Contains("水电", Post("api/Supermarket/shiftDaySummary")["data"]["paid_out_by_category"].ToString());
         }
 
-        // Job 18 refusals: no amount, and no category (none could be fetched): nothing is posted.
+        // Refusals: no amount, and no category (none could be fetched): nothing is posted.
         [Fact]
         public void PaidOutRefusesMissingAmountOrCategory()
         {
@@ -303,7 +303,7 @@ namespace DalriBex.Retail
             Assert.Equal("0.00", Today("paid_out"));
         }
 
-        // Job 19: a member found, a package paid in cash: the balance rises by the amount and the bonus.
+        // A member found, a package paid in cash: the balance rises by the amount and the bonus.
         [Fact]
         public void RechargeWithPackageAddsTheBonus()
         {
@@ -324,7 +324,7 @@ namespace DalriBex.Retail
             Assert.Equal("310.00", Members.Lookup("13900000001").Balance);
         }
 
-        // Job 19 rules: no member is refused; a WeChat top-up asks for the code (cancel posts nothing, a code posts it).
+        // Rules: no member is refused; a WeChat top-up asks for the code (cancel posts nothing, a code posts it).
         [Fact]
         public void RechargeNeedsAMemberAndAScannedCode()
         {
@@ -350,7 +350,7 @@ namespace DalriBex.Retail
             Assert.Equal("55.00", Members.Lookup("880002").Balance);
         }
 
-        // Job 20: a known code loads the item (a price edit keeps the stock sold since), a new one starts blank; seen after the next sync.
+        // A known code loads the item (a price edit keeps the stock sold since), a new one starts blank; seen after the next sync.
         [Fact]
         public void ProductEditLoadsKnownCodeAndCreatesNewOne()
         {
@@ -383,7 +383,7 @@ namespace DalriBex.Retail
             Assert.Equal("试吃装 4.00 0", Catalog.FindCode("777001").Title + " " + Catalog.FindCode("777001").Price + " " + Stock("777001"));
         }
 
-        // Job 20 refusal: a product without a code or without a name is not saved.
+        // Refusal: a product without a code or without a name is not saved.
         [Fact]
         public void ProductEditRefusesMissingCodeOrName()
         {
@@ -404,7 +404,7 @@ namespace DalriBex.Retail
             Assert.Equal("", Stock("777003"));
         }
 
-        // Job 21: scan, quantity, receive: the backend's stock and the shown stock rise.
+        // Scan, quantity, receive: the backend's stock and the shown stock rise.
         [Fact]
         public void StockInRaisesTheStock()
         {
@@ -426,7 +426,7 @@ namespace DalriBex.Retail
             Assert.Equal("105 105", shown + " " + Stock("100004"));
         }
 
-        // Job 21 rule: a scanned code the register does not list yet is received as that code, not as the item picked before it.
+        // A scanned code the register does not list yet is received as that code, not as the item picked before it.
         [Fact]
         public void StockInReceivesTheScannedCodeNotTheLastPicked()
         {
@@ -445,7 +445,7 @@ namespace DalriBex.Retail
             Assert.Equal("4 48", Stock("777002") + " " + Stock("100005"));
         }
 
-        // Job 22: ticked items, a live preview (clear of its switches) that follows them and the sizes; the printer's error is shown.
+        // Ticked items, a live preview (clear of its switches) that follows them and the sizes; the printer's error is shown.
         [Fact]
         public void LabelPreviewFollowsSwitchesAndPrintErrorIsShown()
         {
@@ -479,7 +479,7 @@ namespace DalriBex.Retail
             Assert.Contains("winspool", said[1]);
         }
 
-        // Job 23: waiting orders with their numbers; marking one picked removes it.
+        // Waiting orders with their numbers; marking one picked removes it.
         [Fact]
         public void PickupQueueRemovesPickedOrder()
         {
@@ -500,7 +500,7 @@ namespace DalriBex.Retail
             Assert.Equal(second, PosClient.Str(Post("api/Supermarket/pickupQueueList")["data"].Single(), "order_sn"));
         }
 
-        // Job 24: printers, scale, pole display, machine, UI scale, full screen saved and applied; test print shows its error.
+        // Printers, scale, pole display, machine, UI scale, full screen saved and applied; test print shows its error.
         [Fact]
         public void SettingsAreSavedAndApplied()
         {
@@ -528,7 +528,7 @@ namespace DalriBex.Retail
             Assert.Contains("CreateFile", said[0]);
         }
 
-        // Job 25: fields and switches redraw the preview; save keeps the design; reset brings back the default.
+        // Fields and switches redraw the preview; save keeps the design; reset brings back the default.
         [Fact]
         public void ReceiptDesignPreviewsSavesAndResets()
         {
@@ -554,7 +554,7 @@ namespace DalriBex.Retail
             Assert.Equal(" True", AppState.Receipt.HeaderNote + " " + AppState.Read<ReceiptConfig>("receipt.json").ShowBarcode);
         }
 
-        // Job 26: the language switches every screen; the chosen currency's symbol shows on amounts.
+        // The language switches every screen; the chosen currency's symbol shows on amounts.
         [Fact]
         public void LanguageAndCurrencySwitch()
         {
@@ -570,7 +570,7 @@ namespace DalriBex.Retail
             Assert.Equal("en USD", saved.Language + " " + saved.Currency);
         }
 
-        // Job 27: the wizard opens language, settings, receipt design and the sync in turn.
+        // The wizard opens language, settings, receipt design and the sync in turn.
         [Fact]
         public void SetupWizardOpensEachStep()
         {
@@ -589,7 +589,7 @@ namespace DalriBex.Retail
             Assert.Equal(new[] { "语言设置", "设置", "小票样式" }, titles);
         }
 
-        // Job 28: the menu switch opens the customer window: the shop's banners, the amount due, the paid change.
+        // The menu switch opens the customer window: the shop's banners, the amount due, the paid change.
         [Fact]
         public void CustomerScreenShowsBannersDueAndChange()
         {
@@ -613,7 +613,7 @@ namespace DalriBex.Retail
             Assert.False(screen.Visible);
         }
 
-        // Job 29: the full screen button goes borderless full screen, F11 comes back; the choice is remembered.
+        // The full screen button goes borderless full screen, F11 comes back; the choice is remembered.
         [Fact]
         public void FullScreenTogglesAndIsRemembered()
         {
@@ -631,7 +631,7 @@ namespace DalriBex.Retail
             Assert.False(AppState.Read<DeviceConfig>("device.json").FullScreen);
         }
 
-        // Job 30: a question to the store assistant shows the backend's answer and its figures in the log.
+        // A question to the store assistant shows the backend's answer and its figures in the log.
         [Fact]
         public void AssistantAnswersWithFigures()
         {
@@ -651,7 +651,7 @@ namespace DalriBex.Retail
             Assert.Contains("• 营业额: 2.00", log);
         }
 
-        // Job 31: Log out asks first; confirmed, the register closes for the login window.
+        // Log out asks first; confirmed, the register closes for the login window.
         [Fact]
         public void LogOutAsksThenReturnsToLogin()
         {

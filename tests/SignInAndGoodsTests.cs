@@ -13,7 +13,7 @@ namespace DalriBex.Retail
 {
     public class SignInAndGoodsTests
     {
-        // Job 1 Sign in: one shop opens the register with shop and cashier in the header; several shops: a list to pick, then that shop's register.
+        // Sign in: one shop opens the register with shop and cashier in the header; several shops: a list to pick, then that shop's register.
         [Fact]
         public void SignInOpensTheShopOrListsTheShopsToPick()
         {
@@ -38,7 +38,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 1 refusals the client handles: empty account, empty password, a wrong password: the hint in red, nobody signed in.
+        // Refusals the client handles: empty account, empty password, a wrong password: the hint in red, nobody signed in.
         [Theory]
         [InlineData("  ", "123456", "请输入账号")]
         [InlineData("cashier", "", "请输入密码")]
@@ -58,7 +58,7 @@ namespace DalriBex.Retail
             login.Close();
         }
 
-        // Job 2 Server and language: the address set with the Server button is kept in the device settings and used by the
+        // Server and language: the address set with the Server button is kept in the device settings and used by the
         // next start's sign-in; the language switch changes every text on the window.
         [Fact]
         public void LoginWindowKeepsTheServerAndSwitchesLanguage()
@@ -92,7 +92,7 @@ namespace DalriBex.Retail
             Assert.Equal(Till.Url, AppState.Device.BaseUrl);
         }
 
-        // Job 3 Catalogue sync and cache: products and chips from the backend; the next start shows the copy on disk before any
+        // Catalogue sync and cache: products and chips from the backend; the next start shows the copy on disk before any
         // sync; Sync data fetches again; a backend error is shown in the sync dialog.
         [Fact]
         public void CatalogueSyncsKeepsItsCopyAndShowsBackendErrors()
@@ -126,7 +126,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 4 Scan a barcode: a known code adds a line, again adds one (by its barcode too); a code only the backend knows is
+        // Scan a barcode: a known code adds a line, again adds one (by its barcode too); a code only the backend knows is
         // looked up and added; an unknown code says "no such barcode".
         [Fact]
         public void ScanAddsKnownCodesAndLooksUpTheOthers()
@@ -158,7 +158,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 4: a code shared by variants asks which one (MainForm.PickVariant); the picked one is added, a cancel adds nothing.
+        // A code shared by variants asks which one (MainForm.PickVariant); the picked one is added, a cancel adds nothing.
         [Fact]
         public void ScanOfASharedCodeAsksWhichVariant()
         {
@@ -188,7 +188,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 5 Find goods: name, pinyin initials and code narrow the grid, a category chip too; a tile adds its product;
+        // Find goods: name, pinyin initials and code narrow the grid, a category chip too; a tile adds its product;
         // with the menu switch "tap to add" off a tile adds nothing and says so.
         [Fact]
         public void FindGoodsNarrowsTheGridAndATileAdds()
@@ -229,7 +229,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 6 Weighed goods with no scale: the weight is asked, a bad weight refused, the line is kg x price; each weighing its own line.
+        // Weighed goods with no scale: the weight is asked, a bad weight refused, the line is kg x price; each weighing its own line.
         [Fact]
         public void WeighedGoodsAskTheWeightWithoutAScale()
         {
@@ -255,7 +255,7 @@ namespace DalriBex.Retail
             main.Close();
         }
 
-        // Job 6 with a scale: a stable reading is taken without asking; an unsteady one is waited for until it settles.
+        // With a scale: a stable reading is taken without asking; an unsteady one is waited for until it settles.
         [Fact]
         public void WeighedGoodsTakeTheScalesStableReading()
         {
