@@ -282,8 +282,7 @@ namespace DalriBex.Retail
         {
             Till.Open();
             MainForm main = Till.Register();
-            object server = typeof(Till).GetField("server", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var routes = Till.Get<System.Collections.IDictionary>(server, "routes");
+            var routes = Till.Get<System.Collections.IDictionary>(Till.Server, "routes");
             Delegate query = (Delegate)routes["api/shop/pay/query"];
             string live = AppState.Device.BaseUrl;
             // The backend goes out of reach just after it answers that the payment is paid.
@@ -302,7 +301,7 @@ namespace DalriBex.Retail
                 Till.Get<FlatButton>(checkout, "confirmBtn").PerformClick();
             });
             Assert.Equal(Lang.T("win_offline"), hint);
-            Assert.Single(Till.Get<System.Collections.IDictionary>(server, "payments"));
+            Assert.Single(Till.Get<System.Collections.IDictionary>(Till.Server, "payments"));
             Assert.Equal("card", (string)Orders().Single()["pay_type"]);
             main.Close();
         }

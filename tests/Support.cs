@@ -19,19 +19,19 @@ namespace DalriBex.Retail
     {
         public const string Cashier = "cashier", CashierPassword = "123456";
         public const string Boss = "boss", BossPassword = "888888";
-        private static StandIn.StandIn server;
+        internal static StandIn.StandIn Server;
         public static string Url = "";
 
         // Starts a new stand-in on a free loopback port and points the register at it.
         public static void Backend()
         {
-            if (server != null) server.Dispose();
+            if (Server != null) Server.Dispose();
             Pump.Forget();
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            server = StandIn.StandIn.Start(port);
+            Server = StandIn.StandIn.Start(port);
             Url = "http://127.0.0.1:" + port + "/";
             if (Directory.Exists(AppState.Dir)) Directory.Delete(AppState.Dir, true);
             AppState.Load();
